@@ -1,0 +1,202 @@
+using System;
+using System.Net;
+using System.Windows;
+using System.IO;
+using System.Xml.Serialization;
+using System.Diagnostics;
+using Microsoft.Win32;
+
+namespace ArtView
+{
+    public partial class MainWindow
+    {
+        public class XmlParams
+        {
+            /// <summary>
+            /// Defaults used when the config file is missing or unreadable: 300 s display, ring
+            /// every 150 s, warning 60 s before end.
+            /// </summary>
+            public int DisplayTimeSec = 300;
+            public int RingEverySec = 150;
+            public int RingBeforeEndSec = 60;
+        }
+
+        /// <summary>
+        /// Relative path, so the config file goes in the current working directory.
+        /// </summary>
+        private const string _location = "./config";
+        private XmlParams _params;
+        private Stream[] _streams;
+        public static int Version = 1;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+
+        private void MainWindow_OnLoaded(object sender, RoutedEventArgs e)
+        {
+            Deserialize();
+            TestLatestVersion();
+        }
+
+        private void TestLatestVersion() {
+            try
+            {
+                // Any failure of the version check, including network errors and a bad reply, is
+                // swallowed by the empty catch.
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create ("http://slideshow.example/latestversion");
+                HttpWebResponse response = (HttpWebResponse)request.GetResponse ();
+                using (Stream responseStream = response.GetResponseStream()) {
+                    byte[] data = new byte[4];
+                    responseStream.Read(data, 0, data.Length);
+                    // Only the first two bytes are read as one UTF-16 char, so only a single-digit
+                    // version number parses.
+                    int latestVersion = int.Parse(BitConverter.ToChar(data, 0).ToString());
+                    if (latestVersion != Version) {
+                        if (MessageBox.Show("A new version is available. Do you want to go on the website and download it ?", "New version available", MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
+                            UIElement_OnMouseDown(this, null);
+                        }
+                    }
+                }
+            } catch (Exception) { }
+        }
+
+        private void Deserialize()
+        {
+            // Defaults are set first so they remain if the file cannot be opened or read.
+            _params = new XmlParams();
+            try
+            {
+                using (var sr = new StreamReader(_location))
+                {
+                    _params = new XmlSerializer(typeof(XmlParams)).Deserialize(sr) as XmlParams;
+                }
+            } catch (Exception) { }
+            Dispatcher.Invoke(new ActionOut(AssignValues));
+        }
+
+        /// <summary>
+        /// Thread to invoke:
+        /// Assign the loaded values into the GUI
+        /// </summary>
+        private void AssignValues()
+        {
+            // Seconds are split into hours, minutes and seconds; 3725 s gives 1 h, 2 min, 5 s.
+            HoursUpDown.Value = _params.DisplayTimeSec / 3600;
+            MinutesUpDown.Value = (_params.DisplayTimeSec % 3600) / 60;
+            SecondsUpDown.Value = _params.DisplayTimeSec % 60;
+            
+            EndHoursUpDown.Value = _params.RingBeforeEndSec / 3600;
+            EndMinutesUpDown.Value = (_params.RingBeforeEndSec % 3600) / 60;
+            EndSecondsUpDown.Value = _params.RingBeforeEndSec % 60;
+            
+            RingHoursUpDown.Value = _params.RingEverySec / 3600;
+            RingMinutesUpDown.Value = (_params.RingEverySec % 3600) / 60;
+            RingSecondsUpDown.Value = _params.RingEverySec % 60;
+        }
+
+        private void Serialize()
+        {
+            // A null spin box makes the sum null, and .Value then throws before the file is
+            // written.
+            _params.DisplayTimeSec = (HoursUpDown.Value*3600 + MinutesUpDown.Value*60 + SecondsUpDown.Value).Value;
+            _params.RingBeforeEndSec = (EndHoursUpDown.Value*3600 + EndMinutesUpDown.Value*60 + EndSecondsUpDown.Value).Value;
+            _params.RingEverySec = (RingHoursUpDown.Value*3600 + RingMinutesUpDown.Value*60 + RingSecondsUpDown.Value).Value;
+
+            try
+            {
+                using (var sw = new StreamWriter(_location)) new XmlSerializer(typeof(XmlParams)).Serialize(sw, _params);
+            }
+            catch (Exception) { }
+        }
+
+        private void SelectImagesButton_OnClick(object sender, RoutedEventArgs e)
+        {
+            var openFileDialog = new OpenFileDialog
+            {
+                Multiselect = true,
+                Filter = "Image Files (*.png, *.jpg, *.bmp)|*.png;*.jpg;*.bmp"
+            };
+            if (openFileDialog.ShowDialog() == false)
+                return;
+
+            // The opened streams pass to the slideshow, which keeps them for the whole session.
+            _streams = openFileDialog.OpenFiles();
+        }
+
+        private void Launch_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (_streams == null || _streams.Length == 0)
+            {
+                MessageBox.Show("Select at least one image");
+                return;
+            }
+
+            // A null spin box makes this comparison false, so the check passes and OnLaunch later
+            // throws on .Value.
+            if (HoursUpDown.Value * 3600 + MinutesUpDown.Value * 60 + SecondsUpDown.Value <= 0)
+            {
+                MessageBox.Show("Please select a time greater than 0");
+                return;
+            }
+
+            Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new ActionOut(OnLaunch));
+        }
+
+        /// <summary>
+        /// Thread to invoke:
+        /// Display the Slideshow
+        /// </summary>
+        private void OnLaunch()
+        {
+            var slideshow = new Slideshow
+                {
+                    Streams = _streams,
+                    DisplayInterval = new TimeSpan(HoursUpDown.Value.Value, MinutesUpDown.Value.Value, SecondsUpDown.Value.Value)
+                };
+
+            if (ModeBox.SelectedIndex == 1)
+            {
+                if (EndRingBox.IsChecked == true) {
+                    // The warning fires this long after each image starts; a 300 s display with a
+                    // 60 s warning rings at 240 s.
+                    var timeWithoutBefore = slideshow.DisplayInterval - new TimeSpan(EndHoursUpDown.Value.Value, EndMinutesUpDown.Value.Value, EndSecondsUpDown.Value.Value);
+                    // A warning that is not shorter than the display time is dropped.
+                    if(timeWithoutBefore.TotalSeconds > 0)
+                        slideshow.BeforeEndInterval = timeWithoutBefore;
+                }
+
+                if (RingEveryBox.IsChecked == true)
+                {
+                    var tmp = new TimeSpan(RingHoursUpDown.Value.Value, RingMinutesUpDown.Value.Value, RingSecondsUpDown.Value.Value);
+                    // Ring intervals below one second are ignored.
+                    if(tmp.TotalSeconds >= 1)
+                        slideshow.RingInterval = tmp;
+                }
+
+
+            }
+
+            // The streams are cleared so the next launch needs a new selection.
+            _streams = null;
+
+            slideshow.Show();
+        }
+
+        /// <summary>
+        /// Delegate without parameters
+        /// </summary>
+        private delegate void ActionOut();
+  
+        private void UIElement_OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            Process.Start("http://slideshow.example/");
+        }
+
+        private void MainWindow_OnClosed(object sender, EventArgs e)
+        {
+            Serialize();
+        }
+    }
+}
