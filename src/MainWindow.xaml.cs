@@ -98,14 +98,11 @@ namespace ArtView
 
         private void Serialize()
         {
-            // A null spin box makes the sum null, and .Value then throws before the file is
-            // written.
-            _params.DisplayTimeSec = (HoursUpDown.Value*3600 + MinutesUpDown.Value*60 + SecondsUpDown.Value).Value;
-            _params.RingBeforeEndSec = (EndHoursUpDown.Value*3600 + EndMinutesUpDown.Value*60 + EndSecondsUpDown.Value).Value;
-            _params.RingEverySec = (RingHoursUpDown.Value*3600 + RingMinutesUpDown.Value*60 + RingSecondsUpDown.Value).Value;
-
             try
             {
+                _params.DisplayTimeSec = (HoursUpDown.Value*3600 + MinutesUpDown.Value*60 + SecondsUpDown.Value).Value;
+                _params.RingBeforeEndSec = (EndHoursUpDown.Value*3600 + EndMinutesUpDown.Value*60 + EndSecondsUpDown.Value).Value;
+                _params.RingEverySec = (RingHoursUpDown.Value*3600 + RingMinutesUpDown.Value*60 + RingSecondsUpDown.Value).Value;
                 using (var sw = new StreamWriter(_location)) new XmlSerializer(typeof(XmlParams)).Serialize(sw, _params);
             }
             catch (Exception) { }
@@ -133,9 +130,7 @@ namespace ArtView
                 return;
             }
 
-            // A null spin box makes this comparison false, so the check passes and OnLaunch later
-            // throws on .Value.
-            if (HoursUpDown.Value * 3600 + MinutesUpDown.Value * 60 + SecondsUpDown.Value <= 0)
+            if ((HoursUpDown.Value * 3600 + MinutesUpDown.Value * 60 + SecondsUpDown.Value ?? 0) <= 0)
             {
                 MessageBox.Show("Please select a time greater than 0");
                 return;

@@ -175,10 +175,9 @@ namespace ArtView
 
         protected override void OnClosed(EventArgs e)
         {
-            // The one-second countdown timer is not stopped here and keeps raising Elapsed after
-            // closing.
             TimersPlaying = false;
             base.OnClosed(e);
+            _timer.Stop();
             _displayTimer.Stop();
             
             if(_ringTimer!=null)
