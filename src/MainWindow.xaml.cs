@@ -100,9 +100,9 @@ namespace ArtView
         {
             try
             {
-                _params.DisplayTimeSec = (HoursUpDown.Value*3600 + MinutesUpDown.Value*60 + SecondsUpDown.Value).Value;
-                _params.RingBeforeEndSec = (EndHoursUpDown.Value*3600 + EndMinutesUpDown.Value*60 + EndSecondsUpDown.Value).Value;
-                _params.RingEverySec = (RingHoursUpDown.Value*3600 + RingMinutesUpDown.Value*60 + RingSecondsUpDown.Value).Value;
+                _params.DisplayTimeSec = (HoursUpDown.Value ?? 0)*3600 + (MinutesUpDown.Value ?? 0)*60 + (SecondsUpDown.Value ?? 0);
+                _params.RingBeforeEndSec = (EndHoursUpDown.Value ?? 0)*3600 + (EndMinutesUpDown.Value ?? 0)*60 + (EndSecondsUpDown.Value ?? 0);
+                _params.RingEverySec = (RingHoursUpDown.Value ?? 0)*3600 + (RingMinutesUpDown.Value ?? 0)*60 + (RingSecondsUpDown.Value ?? 0);
                 using (var sw = new StreamWriter(_location)) new XmlSerializer(typeof(XmlParams)).Serialize(sw, _params);
             }
             catch (Exception) { }
@@ -118,7 +118,11 @@ namespace ArtView
             if (openFileDialog.ShowDialog() == false)
                 return;
 
-            // The opened streams pass to the slideshow, which keeps them for the whole session.
+            // A new selection closes the streams of the one it replaces; launched streams pass to the
+            // slideshow, which closes them when it closes.
+            if (_streams != null)
+                foreach (var stream in _streams)
+                    stream.Dispose();
             _streams = openFileDialog.OpenFiles();
         }
 
@@ -130,7 +134,8 @@ namespace ArtView
                 return;
             }
 
-            if ((HoursUpDown.Value * 3600 + MinutesUpDown.Value * 60 + SecondsUpDown.Value ?? 0) <= 0)
+            // An empty spin box counts as 0, here and wherever the boxes are read.
+            if ((HoursUpDown.Value ?? 0) * 3600 + (MinutesUpDown.Value ?? 0) * 60 + (SecondsUpDown.Value ?? 0) <= 0)
             {
                 MessageBox.Show("Please select a time greater than 0");
                 return;
@@ -148,7 +153,7 @@ namespace ArtView
             var slideshow = new Slideshow
                 {
                     Streams = _streams,
-                    DisplayInterval = new TimeSpan(HoursUpDown.Value.Value, MinutesUpDown.Value.Value, SecondsUpDown.Value.Value)
+                    DisplayInterval = new TimeSpan(HoursUpDown.Value ?? 0, MinutesUpDown.Value ?? 0, SecondsUpDown.Value ?? 0)
                 };
 
             if (ModeBox.SelectedIndex == 1)
@@ -156,7 +161,7 @@ namespace ArtView
                 if (EndRingBox.IsChecked == true) {
                     // The warning fires this long after each image starts; a 300 s display with a
                     // 60 s warning rings at 240 s.
-                    var timeWithoutBefore = slideshow.DisplayInterval - new TimeSpan(EndHoursUpDown.Value.Value, EndMinutesUpDown.Value.Value, EndSecondsUpDown.Value.Value);
+                    var timeWithoutBefore = slideshow.DisplayInterval - new TimeSpan(EndHoursUpDown.Value ?? 0, EndMinutesUpDown.Value ?? 0, EndSecondsUpDown.Value ?? 0);
                     // A warning that is not shorter than the display time is dropped.
                     if(timeWithoutBefore.TotalSeconds > 0)
                         slideshow.BeforeEndInterval = timeWithoutBefore;
@@ -164,7 +169,7 @@ namespace ArtView
 
                 if (RingEveryBox.IsChecked == true)
                 {
-                    var tmp = new TimeSpan(RingHoursUpDown.Value.Value, RingMinutesUpDown.Value.Value, RingSecondsUpDown.Value.Value);
+                    var tmp = new TimeSpan(RingHoursUpDown.Value ?? 0, RingMinutesUpDown.Value ?? 0, RingSecondsUpDown.Value ?? 0);
                     // Ring intervals below one second are ignored.
                     if(tmp.TotalSeconds >= 1)
                         slideshow.RingInterval = tmp;

@@ -184,6 +184,8 @@ namespace ArtView
                 _ringTimer.Stop();
             if (_beforeEndTimer != null)
                 _beforeEndTimer.Stop();
+            foreach (var stream in Streams)
+                stream.Dispose();
         }
 
         private delegate void ActionOut();
@@ -198,9 +200,14 @@ namespace ArtView
                 return;
             }
 
-            // Starting a stopped one-shot timer counts its full interval again from now.
+            // A resume may have shortened the intervals, so each new image gets them in full again;
+            // starting a stopped one-shot timer counts its interval again from now.
+            _displayTimer.Interval = DisplayInterval.TotalMilliseconds;
             if (_beforeEndTimer != null)
+            {
+                _beforeEndTimer.Interval = BeforeEndInterval.Value.TotalMilliseconds;
                 _beforeEndTimer.Start();
+            }
             DisplayImage(_currentIndex + 1);
         }
 
@@ -211,8 +218,8 @@ namespace ArtView
 
         private void PlayPause_OnMouseDown(object sender, MouseButtonEventArgs e)
         {
-            // Pausing stops the timers and resuming restarts them, so each restarted interval
-            // begins in full again.
+            // Pausing stops the timers; resuming goes on with the time the countdown shows as left for
+            // this image, and starts the end warning again only if it is still to come.
             if (this.TimersPlaying)
             {
                 PlayImage.Visibility = Visibility.Visible;
@@ -228,11 +235,19 @@ namespace ArtView
                 PauseImage.Visibility = Visibility.Visible;
                 PlayImage.Visibility = Visibility.Hidden;
                 _timer.Start();
+                _displayTimer.Interval = Math.Max(1, _remainingSeconds + 1) * 1000;
                 _displayTimer.Start();
                 if (_ringTimer != null)
                     _ringTimer.Start();
                 if (_beforeEndTimer != null)
-                    _beforeEndTimer.Start();
+                {
+                    var beforeEndLeft = BeforeEndInterval.Value - DisplayInterval + TimeSpan.FromSeconds(_remainingSeconds + 1);
+                    if (beforeEndLeft > TimeSpan.Zero)
+                    {
+                        _beforeEndTimer.Interval = beforeEndLeft.TotalMilliseconds;
+                        _beforeEndTimer.Start();
+                    }
+                }
             }
             this.TimersPlaying = !this.TimersPlaying;
         }
