@@ -73,7 +73,7 @@ namespace ArtView
                     _params = new XmlSerializer(typeof(XmlParams)).Deserialize(sr) as XmlParams;
                 }
             } catch (Exception) { }
-            Dispatcher.Invoke(new ActionOut(AssignValues));
+            Dispatcher.Invoke(new Action(AssignValues));
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace ArtView
                 return;
             }
 
-            Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new ActionOut(OnLaunch));
+            Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(OnLaunch));
         }
 
         /// <summary>
@@ -184,11 +184,6 @@ namespace ArtView
             slideshow.Show();
         }
 
-        /// <summary>
-        /// Delegate without parameters
-        /// </summary>
-        private delegate void ActionOut();
-  
         private void UIElement_OnMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             Process.Start("http://slideshow.example/");

@@ -93,7 +93,7 @@ namespace ArtView
             _timer = new Timer(1000) {AutoReset = true};
             _timer.Elapsed += (o, args) =>
                 {
-                    Dispatcher.Invoke(new ActionOut(UpdateTimer));
+                    Dispatcher.Invoke(new Action(UpdateTimer));
                     _remainingSeconds--;
                 };
             _timer.Start();
@@ -131,7 +131,7 @@ namespace ArtView
 
         private void PlayRing(object sender, ElapsedEventArgs elapsedEventArgs)
         {
-            Dispatcher.Invoke(new ActionOut(RingPlay));
+            Dispatcher.Invoke(new Action(RingPlay));
         }
 
         private void RingPlay()
@@ -142,7 +142,7 @@ namespace ArtView
 
         private void PlayInfoEnd(object sender, ElapsedEventArgs elapsedEventArgs)
         {
-            Dispatcher.Invoke(new ActionOut(InfoPlay));
+            Dispatcher.Invoke(new Action(InfoPlay));
         }
 
         private void InfoPlay()
@@ -157,7 +157,7 @@ namespace ArtView
             // appears.
             _remainingSeconds = (int) DisplayInterval.TotalSeconds -1;
             _currentIndex = index;
-            Dispatcher.Invoke(new ActionOut(UpdateBitmap));
+            Dispatcher.Invoke(new Action(UpdateBitmap));
         }
 
         private void UpdateBitmap()
@@ -188,15 +188,13 @@ namespace ArtView
                 stream.Dispose();
         }
 
-        private delegate void ActionOut();
-
         private void DisplayTimerOnElapsed(object sender, ElapsedEventArgs elapsedEventArgs)
         {
             // On the last image the window closes instead of advancing; with one stream it closes
             // after the first interval.
             if (_currentIndex >= Streams.Length - 1)
             {
-                Dispatcher.Invoke(new ActionOut(Close));
+                Dispatcher.Invoke(new Action(Close));
                 return;
             }
 
