@@ -45,8 +45,8 @@ namespace ArtView
             {
                 // Any failure of the version check, including network errors and a bad reply, is
                 // swallowed by the empty catch.
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create ("http://slideshow.example/latestversion");
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse ();
+                WebRequest request = WebRequest.Create ("http://slideshow.example/latestversion");
+                WebResponse response = request.GetResponse ();
                 using (Stream responseStream = response.GetResponseStream()) {
                     byte[] data = new byte[4];
                     responseStream.Read(data, 0, data.Length);
