@@ -101,13 +101,13 @@ namespace ArtView
 
             // AutoReset keeps one tick per interval; each tick advances to the next image or
             // closes after the last one.
-            _displayTimer = new Timer(DisplayInterval.TotalSeconds * 1000) {AutoReset = true};
+            _displayTimer = new Timer(DisplayInterval.TotalMilliseconds) {AutoReset = true};
             _displayTimer.Elapsed += DisplayTimerOnElapsed;
             _displayTimer.Start();
 
             if (RingInterval != null)
             {
-                _ringTimer = new Timer(RingInterval.Value.TotalSeconds * 1000) {AutoReset = true};
+                _ringTimer = new Timer(RingInterval.Value.TotalMilliseconds) {AutoReset = true};
                 _ringTimer.Elapsed += PlayRing;
                 _ringTimer.Start();
             }
@@ -116,7 +116,7 @@ namespace ArtView
             {
                 // One-shot warning: it fires once per image, and DisplayTimerOnElapsed restarts it
                 // when the next image starts.
-                _beforeEndTimer = new Timer(BeforeEndInterval.Value.TotalSeconds * 1000) {AutoReset = false};
+                _beforeEndTimer = new Timer(BeforeEndInterval.Value.TotalMilliseconds) {AutoReset = false};
                 _beforeEndTimer.Elapsed += PlayInfoEnd;
                 _beforeEndTimer.Start();
             }
