@@ -169,10 +169,10 @@ namespace ArtView
 
                 if (RingEveryBox.IsChecked == true)
                 {
-                    var tmp = new TimeSpan(RingHoursUpDown.Value ?? 0, RingMinutesUpDown.Value ?? 0, RingSecondsUpDown.Value ?? 0);
+                    var ringInterval = new TimeSpan(RingHoursUpDown.Value ?? 0, RingMinutesUpDown.Value ?? 0, RingSecondsUpDown.Value ?? 0);
                     // Ring intervals below one second are ignored.
-                    if(tmp.TotalSeconds >= 1)
-                        slideshow.RingInterval = tmp;
+                    if(ringInterval.TotalSeconds >= 1)
+                        slideshow.RingInterval = ringInterval;
                 }
 
 

@@ -19,7 +19,7 @@ namespace ArtView
         /// System.Timers.Timer raises Elapsed on a pool thread, so every UI change from these
         /// handlers goes through Dispatcher.Invoke.
         /// </summary>
-        private Timer _displayTimer, _ringTimer, _beforeEndTimer, _timer;
+        private Timer _displayTimer, _ringTimer, _beforeEndTimer, _countdownTimer;
         /// <summary>
         /// Seconds shown for the current image; DisplayImage resets it and the one-second timer
         /// counts it down.
@@ -90,13 +90,13 @@ namespace ArtView
 
             // The countdown label is redrawn before the decrement, so a 300 s interval shows 299
             // first, the value DisplayImage sets.
-            _timer = new Timer(1000) {AutoReset = true};
-            _timer.Elapsed += (o, args) =>
+            _countdownTimer = new Timer(1000) {AutoReset = true};
+            _countdownTimer.Elapsed += (o, args) =>
                 {
                     Dispatcher.Invoke(new Action(UpdateTimer));
                     _remainingSeconds--;
                 };
-            _timer.Start();
+            _countdownTimer.Start();
 
 
             // AutoReset keeps one tick per interval; each tick advances to the next image or
@@ -177,7 +177,7 @@ namespace ArtView
         {
             TimersPlaying = false;
             base.OnClosed(e);
-            _timer.Stop();
+            _countdownTimer.Stop();
             _displayTimer.Stop();
             
             if(_ringTimer!=null)
@@ -222,7 +222,7 @@ namespace ArtView
             {
                 PlayImage.Visibility = Visibility.Visible;
                 PauseImage.Visibility = Visibility.Hidden;
-                _timer.Stop();
+                _countdownTimer.Stop();
                 _displayTimer.Stop();
                 if (_ringTimer != null)
                     _ringTimer.Stop();
@@ -232,7 +232,7 @@ namespace ArtView
             {
                 PauseImage.Visibility = Visibility.Visible;
                 PlayImage.Visibility = Visibility.Hidden;
-                _timer.Start();
+                _countdownTimer.Start();
                 _displayTimer.Interval = Math.Max(1, _remainingSeconds + 1) * 1000;
                 _displayTimer.Start();
                 if (_ringTimer != null)
